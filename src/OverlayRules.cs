@@ -25,7 +25,7 @@ internal static class OverlayRules {
         // The window class alone never makes a game: the exe must sit in a game's own folder
         // below a library root, and not in a utility folder there.
         foreach(string[] root in Libraries) for(int i=0;i+root.Length<folders.Length;i++)
-            if(root.Select((r,k)=>folders[i+k]==r).All(m=>m)) return !folders.Skip(i+root.Length).Any(f=>UtilityFolders.Contains(f));
+            if(folders.Skip(i).Take(root.Length).SequenceEqual(root)) return !folders.Skip(i+root.Length).Any(f=>UtilityFolders.Contains(f));
         return false;
     }
     internal static bool DiagnosticPathAllowed(string diagnostic,string stateFile,string exe){

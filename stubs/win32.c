@@ -150,10 +150,10 @@ int UpdateLayeredWindow(void *h, void *screen, POINT *at, SIZE *size, DC *source
     if (GdipBitmapLockBits(source->bitmap, &all, 1, 0xE200B, &bits) != 0) return 0;
     if (l->picture) XDestroyImage(l->picture);
     l->picture = XCreateImage(X(), DefaultVisual(X(), DefaultScreen(X())), DefaultDepth(X(), DefaultScreen(X())), ZPixmap, 0, malloc((size_t)width * height * 4), width, height, 32, 0);
+    unsigned a = blend ? blend->constant_alpha : 255;
     for (unsigned row = 0; row < height; row++)
         for (unsigned column = 0; column < width; column++) {
             unsigned char *p = bits.scan0 + (size_t)row * bits.stride + column * 4; /* B, G, R, A */
-            unsigned a = blend ? blend->constant_alpha : 255;
             XPutPixel(l->picture, column, row, (p[2] * a / 255) << 16 | (p[1] * a / 255) << 8 | (p[0] * a / 255));
         }
     GdipBitmapUnlockBits(source->bitmap, &bits);
