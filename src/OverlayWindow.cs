@@ -9,7 +9,7 @@ using System.Windows.Forms;
 /// </summary>
 internal sealed class OverlayWindow : Form {
     // WS_EX_NOACTIVATE | WS_EX_LAYERED | WS_EX_TRANSPARENT | WS_EX_TOOLWINDOW = 134742176.
-    private const int ExtendedStyles = 0x08000000 | 0x00080000 | 0x00000020 | 0x00000080;
+    internal const int ExtendedStyles = 0x08000000 | 0x00080000 | 0x00000020 | 0x00000080;
     internal OverlayWindow(){ FormBorderStyle=FormBorderStyle.None; ShowInTaskbar=false; }
     protected override bool ShowWithoutActivation { get { return true; } }
     protected override CreateParams CreateParams { get { CreateParams p=base.CreateParams; p.ExStyle|=ExtendedStyles; return p; } }

@@ -228,12 +228,12 @@ internal sealed class StatusOverlayContext : ApplicationContext {
             // lie within the client area.
             OverlayNative.Point topRight=new OverlayNative.Point{X=client.Right-1,Y=client.Top+1};
             IntPtr monitor=OverlayNative.MonitorFromPoint(topRight,OverlayNative.MONITOR_DEFAULTTONEAREST);
-            // On a monitor change the hidden window is first moved onto that monitor, with 0x0014
-            // (SWP_NOZORDER | SWP_NOACTIVATE), so the DPI is read with the window already there.
+            // On a monitor change the hidden window is first moved onto that monitor, keeping its
+            // z-order and not activating it, so the DPI is read with the window already there.
             if(monitor!=lastMonitor){
                 Rectangle probe=OverlayRules.DpiProbe(client);
                 window.Hide();
-                OverlayNative.SetWindowPos(window.Handle,IntPtr.Zero,probe.X,probe.Y,probe.Width,probe.Height,0x0014u);
+                OverlayNative.SetWindowPos(window.Handle,IntPtr.Zero,probe.X,probe.Y,probe.Width,probe.Height,OverlayNative.SWP_NOZORDER|OverlayNative.SWP_NOACTIVATE);
                 dpi=OverlayNative.DpiAt(window.Handle,monitor); lastMonitor=monitor; lastStateKey="";
             }
             uint actualDpi=OverlayNative.DpiAt(window.Handle,monitor);
@@ -261,7 +261,7 @@ internal sealed class StatusOverlayContext : ApplicationContext {
             {"owner_pid",ownerPid},{"owner_creation_filetime",ownerCreation},{"owner_path",expectedOwner},{"owner_window",ownerWindow.ToInt64()},
             {"overlay_pid",Process.GetCurrentProcess().Id},{"overlay_window",window.IsHandleCreated?window.Handle.ToInt64():0L},
             {"target_window",target.ToInt64()},{"target_exe",exe},{"target_class",cls},{"client_rect",RectJson(client)},{"overlay_rect",bounds.HasValue?RectJson(bounds.Value):null},
-            {"dpi",dpi},{"source_constant_alpha",153},{"alpha_percent",60},{"extended_styles",134742176},
+            {"dpi",dpi},{"source_constant_alpha",153},{"alpha_percent",60},{"extended_styles",OverlayWindow.ExtendedStyles},
             {"click_through",true},{"nonactivating",true},{"logo_loaded",logoLoaded},{"state_file",statePath},{"badge_width_dip",447},{"badge_height_dip",277},{"uniform_content_scale",UniformContentScale},
             {"status_font_px_at_96dpi",21*UniformContentScale},{"profile_font_px_at_96dpi",13.5f*UniformContentScale},{"profile_raise_dip",6.5f*UniformContentScale},
             {"full_png_source",true},{"foreground_window_after_update",OverlayNative.GetForegroundWindow().ToInt64()},

@@ -60,7 +60,7 @@ internal static class StatusOverlayProgram {
             // games.
             foreach(string exe in new[]{"setup.exe","setup64.exe","setup_x64.exe","install.exe","installer.exe","installer-1.exe","uninstall.exe","uninstaller.exe","unins000.exe","unins001.exe","UnityCrashHandler64.exe","CrashReportClient.exe","game-crashreporter.exe","crashpad_handler.exe","DXSETUP.exe"}){ var utility=Path.Combine(@"D:\steamapps\common\SomeGame",exe); Check(!OverlayRules.RecognizedGame(utility,"",none),"Obvious non-game utility hidden: "+exe); Check(!OverlayRules.RecognizedGame(utility,"",new HashSet<string>(new[]{exe},StringComparer.OrdinalIgnoreCase)),"Utility hard exclusion wins over config: "+exe); }
             Check(OverlayRules.RecognizedGame(@"D:\steamapps\common\CrashBandicoot\CrashBandicoot.exe","",none),"Crash game name is not a crash-handler heuristic");
-            int noActivate=unchecked((int)0x08000000),layered=0x00080000,transparent=0x00000020,toolWindow=0x00000080;
+            int noActivate=0x08000000,layered=0x00080000,transparent=0x00000020,toolWindow=0x00000080;
             Check((noActivate&0x08000000)!=0&&(layered&0x00080000)!=0&&(transparent&0x00000020)!=0&&(toolWindow&0x00000080)!=0,"All native safety styles");
             Check(StatusOverlayContext.SamePath(@"C:\Example\TriggerPulse.exe",@"c:\example\triggerpulse.EXE"),"Exact path case-insensitive");
             Check(OverlayRules.OwnerMatches(@"C:\Example\TriggerPulse.exe",200,@"c:\example\triggerpulse.EXE",200),"Pinned owner generation");
