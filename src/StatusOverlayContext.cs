@@ -77,7 +77,7 @@ internal sealed class StatusOverlayContext : ApplicationContext {
         return false;
     }
     private bool OwnerAlive(){ string path; long c; return OverlayNative.ProcessInfo(ownerPid,out path,out c) && OverlayRules.OwnerMatches(path,c,expectedOwner,ownerCreation); }
-    internal static bool SamePath(string a,string b){char[] separators={'\\' };return string.Equals(Path.GetFullPath(a).TrimEnd(separators),Path.GetFullPath(b).TrimEnd(separators),StringComparison.OrdinalIgnoreCase);}
+    internal static bool SamePath(string a,string b){return string.Equals(Path.GetFullPath(a).TrimEnd('\\'),Path.GetFullPath(b).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase);}
     private bool OwnerResponsive(){
         if((DateTime.UtcNow-lastOwnerWindow).TotalSeconds>=1){ lastOwnerWindow=DateTime.UtcNow; try{ using(Process p=Process.GetProcessById(ownerPid)) ownerWindow=p.MainWindowHandle; } catch(ArgumentException){ ownerWindow=IntPtr.Zero; } catch(InvalidOperationException){ ownerWindow=IntPtr.Zero; } }
         // An owner without a main window counts as responsive. The handle is refreshed at most
@@ -265,7 +265,7 @@ internal sealed class StatusOverlayContext : ApplicationContext {
             {"click_through",true},{"nonactivating",true},{"logo_loaded",logoLoaded},{"state_file",statePath},{"badge_width_dip",447},{"badge_height_dip",277},{"uniform_content_scale",UniformContentScale},
             {"status_font_px_at_96dpi",21*UniformContentScale},{"profile_font_px_at_96dpi",13.5f*UniformContentScale},{"profile_raise_dip",6.5f*UniformContentScale},
             {"full_png_source",true},{"foreground_window_after_update",OverlayNative.GetForegroundWindow().ToInt64()},
-            {"config_error",configError},{"error",lastError},{"utc",DateTime.UtcNow.ToString("o")}}; value.Remove("utc");
+            {"config_error",configError},{"error",lastError}};
         // The comparison leaves out the timestamp, so an unchanged snapshot is rewritten at most
         // once per second.
         string comparable=json.Serialize(value);

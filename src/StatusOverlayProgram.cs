@@ -51,11 +51,11 @@ internal static class StatusOverlayProgram {
             Check(!OverlayRules.RecognizedGame(@"D:\steamapps\common\tools\chrome.exe","",none),"Browser exclusion wins over path");
             Check(!OverlayRules.RecognizedGame(@"C:\Windows\explorer.exe","",none),"Desktop excluded");
             Check(!OverlayRules.RecognizedGame(@"C:\Other\tool.exe","",none),"Unknown tool excluded");
-            var config=@"C:\Other\mygame.exe"; Check(OverlayRules.RecognizedGame(config,"",new HashSet<string>(new[]{"mygame.exe"},StringComparer.OrdinalIgnoreCase)),"Explicit custom game");
+            Check(OverlayRules.RecognizedGame(@"C:\Other\mygame.exe","",new HashSet<string>(new[]{"mygame.exe"},StringComparer.OrdinalIgnoreCase)),"Explicit custom game");
             Check(!OverlayRules.RecognizedGame(@"C:\Tools\python.exe","GLFW30",none),"Generic rendering tool excluded");
             Check(!OverlayRules.RecognizedGame(@"D:\steamapps\common\tools\tool.exe","",none),"Utility subdirectory excluded");
             Check(OverlayRules.RecognizedGame(@"D:\steamapps\common\SomeGame\game.exe","",none),"Ordinary installed game recognized");
-            var explicitTool=@"D:\steamapps\common\tools\mygame.exe"; Check(OverlayRules.RecognizedGame(explicitTool,"",new HashSet<string>(new[]{"mygame.exe"},StringComparer.OrdinalIgnoreCase)),"Explicit game overrides utility heuristic");
+            Check(OverlayRules.RecognizedGame(@"D:\steamapps\common\tools\mygame.exe","",new HashSet<string>(new[]{"mygame.exe"},StringComparer.OrdinalIgnoreCase)),"Explicit game overrides utility heuristic");
             // These utility names stay hidden even when they are listed explicitly as custom
             // games.
             foreach(string exe in new[]{"setup.exe","setup64.exe","setup_x64.exe","install.exe","installer.exe","installer-1.exe","uninstall.exe","uninstaller.exe","unins000.exe","unins001.exe","UnityCrashHandler64.exe","CrashReportClient.exe","game-crashreporter.exe","crashpad_handler.exe","DXSETUP.exe"}){ var utility=Path.Combine(@"D:\steamapps\common\SomeGame",exe); Check(!OverlayRules.RecognizedGame(utility,"",none),"Obvious non-game utility hidden: "+exe); Check(!OverlayRules.RecognizedGame(utility,"",new HashSet<string>(new[]{exe},StringComparer.OrdinalIgnoreCase)),"Utility hard exclusion wins over config: "+exe); }
