@@ -66,10 +66,10 @@ internal sealed class StatusOverlayContext : ApplicationContext {
         foreach(Process p in candidates) using(p){
             try {
                 string path; long c; if(!OverlayNative.ProcessInfo(p.Id,out path,out c)||!SamePath(path,expectedOwner)) continue;
-                bool winv=p.MainWindowHandle!=IntPtr.Zero;
+                bool hasWindow=p.MainWindowHandle!=IntPtr.Zero;
                 // Any match beats none, a process with a main window beats one without, and at
                 // equal visibility the later creation time wins.
-                if(pid==0 || (winv && !visible) || (winv==visible && c>creation)){ pid=p.Id; creation=c; visible=winv; }
+                if(pid==0 || (hasWindow && !visible) || (hasWindow==visible && c>creation)){ pid=p.Id; creation=c; visible=hasWindow; }
             } catch(InvalidOperationException) { }
         }
         // A match without a main window is not adopted, so waiting continues until its UI appears.
@@ -160,9 +160,9 @@ internal sealed class StatusOverlayContext : ApplicationContext {
             float x=hasLogo?62*f:2*f, width=graphics.MeasureString(state.Display,statusFont,1000,format).Width;
             // This is the top of the text box, centering the line height within the 72-unit
             // content and shifted down by one unit.
-            float baseline=y+(72*f-statusFont.GetHeight(graphics))/2+f;
-            layout.StatusOrigin=new PointF(x,baseline);
-            layout.ProfileOrigin=new PointF(x+width,baseline-layout.Raise);
+            float textTop=y+(72*f-statusFont.GetHeight(graphics))/2+f;
+            layout.StatusOrigin=new PointF(x,textTop);
+            layout.ProfileOrigin=new PointF(x+width,textTop-layout.Raise);
             layout.StatusInk=GlyphInk(state.Display,statusFont,format,layout.StatusOrigin);
             // ProfileInk stays empty when the mode is off, because no profile is drawn.
             if(state.On) layout.ProfileInk=GlyphInk(state.Profile.ToString(),profileFont,format,layout.ProfileOrigin);
@@ -172,10 +172,10 @@ internal sealed class StatusOverlayContext : ApplicationContext {
     internal static Bitmap RenderBadge(OverlayState state,uint resolution,Image logoImage){
         // Fonts are recreated here with the same sizes as in LayoutFor. Both must match or the
         // measured origins will not fit the drawn text.
-        BadgeLayout metrics=LayoutFor(state,resolution,logoImage!=null); float scale=metrics.Scale;
-        using(Font statusFont=new Font("Segoe UI",metrics.StatusFont,FontStyle.Bold,GraphicsUnit.Pixel)) using(Font profileFont=new Font("Segoe UI",metrics.ProfileFont,FontStyle.Bold,GraphicsUnit.Pixel))
+        BadgeLayout layout=LayoutFor(state,resolution,logoImage!=null); float scale=layout.Scale;
+        using(Font statusFont=new Font("Segoe UI",layout.StatusFont,FontStyle.Bold,GraphicsUnit.Pixel)) using(Font profileFont=new Font("Segoe UI",layout.ProfileFont,FontStyle.Bold,GraphicsUnit.Pixel))
         using(StringFormat format=(StringFormat)StringFormat.GenericTypographic.Clone()){
-            Bitmap result=new Bitmap(metrics.Canvas.Width,metrics.Canvas.Height,PixelFormat.Format32bppPArgb);
+            Bitmap result=new Bitmap(layout.Canvas.Width,layout.Canvas.Height,PixelFormat.Format32bppPArgb);
             using(Graphics graphics=Graphics.FromImage(result)){
                 graphics.Clear(Color.Transparent);
                 graphics.CompositingMode=CompositingMode.SourceOver;
@@ -183,9 +183,9 @@ internal sealed class StatusOverlayContext : ApplicationContext {
                 graphics.PixelOffsetMode=PixelOffsetMode.HighQuality;
                 graphics.InterpolationMode=InterpolationMode.HighQualityBicubic;
                 graphics.TextRenderingHint=TextRenderingHint.AntiAliasGridFit;
-                if(logoImage!=null) graphics.DrawImage(logoImage,metrics.Logo);
-                DrawText(graphics,state.Display,statusFont,metrics.StatusOrigin,format,state.On?Color.FromArgb(255,205,247,222):Color.FromArgb(240,220,226,233),scale);
-                if(state.On) DrawText(graphics,state.Profile.ToString(),profileFont,metrics.ProfileOrigin,format,Color.FromArgb(255,205,247,222),scale);
+                if(logoImage!=null) graphics.DrawImage(logoImage,layout.Logo);
+                DrawText(graphics,state.Display,statusFont,layout.StatusOrigin,format,state.On?Color.FromArgb(255,205,247,222):Color.FromArgb(240,220,226,233),scale);
+                if(state.On) DrawText(graphics,state.Profile.ToString(),profileFont,layout.ProfileOrigin,format,Color.FromArgb(255,205,247,222),scale);
             }
             return result;
         }
@@ -211,7 +211,7 @@ internal sealed class StatusOverlayContext : ApplicationContext {
             Config();
             OverlayState state = State(); IntPtr foreground=OverlayNative.GetForegroundWindow(); uint pid=0;
             if (foreground!=IntPtr.Zero) OverlayNative.GetWindowThreadProcessId(foreground,out pid);
-            string exe=""; long foregroundCreation; bool processed=OverlayNative.ProcessInfo((int)pid,out exe,out foregroundCreation); string cls=foreground==IntPtr.Zero?"":WindowText(foreground,false);
+            string exe=""; long foregroundCreation; bool processKnown=OverlayNative.ProcessInfo((int)pid,out exe,out foregroundCreation); string cls=foreground==IntPtr.Zero?"":WindowText(foreground,false);
             OverlayNative.Rect raw; Rectangle client=Rectangle.Empty;
             if(foreground!=IntPtr.Zero && OverlayNative.GetClientRect(foreground,out raw)){
                 OverlayNative.Point a=new OverlayNative.Point{X=raw.Left,Y=raw.Top}, b=new OverlayNative.Point{X=raw.Right,Y=raw.Bottom};
@@ -221,7 +221,7 @@ internal sealed class StatusOverlayContext : ApplicationContext {
             // 14 is DWMWA_CLOAKED. Without dwmapi the window is treated as not cloaked.
             try { if(foreground!=IntPtr.Zero) OverlayNative.DwmGetWindowAttribute(foreground,14,out cloaked,4); } catch(DllNotFoundException){ }
             bool ownUi=(int)pid==Process.GetCurrentProcess().Id || (int)pid==ownerPid;
-            bool gameContext=processed && OverlayRules.RecognizedGame(exe,cls,configured);
+            bool gameContext=processKnown && OverlayRules.RecognizedGame(exe,cls,configured);
             bool eligible=OverlayRules.Eligible(foreground!=IntPtr.Zero,foreground!=IntPtr.Zero && OverlayNative.IsWindowVisible(foreground),foreground!=IntPtr.Zero && OverlayNative.IsIconic(foreground),cloaked!=0,ownUi,gameContext,client);
             if (!eligible) { window.Hide(); lastStateKey=""; Diagnostic("hidden_not_foreground_game",state,foreground,exe,cls,client,null); return; }
             // One pixel inside the top-right corner, since Right is exclusive and the point must

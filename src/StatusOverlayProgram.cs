@@ -22,19 +22,19 @@ internal static class StatusOverlayProgram {
         assertions=0;
         var ser=new JavaScriptSerializer();
         try {
-            var finite=ser.Deserialize<Dictionary<string,object>>("{\"enabled\":false,\"output_active\":true,\"connected\":true,\"selected_profile\":2}");
-            Check(OverlayState.Parse(finite).DiagnosticText=="calrafen Labs OFF","Normal OFF");
+            var off=ser.Deserialize<Dictionary<string,object>>("{\"enabled\":false,\"output_active\":true,\"connected\":true,\"selected_profile\":2}");
+            Check(OverlayState.Parse(off).DiagnosticText=="calrafen Labs OFF","Normal OFF");
             foreach(int profile in new[]{1,2}){
                 var valid=new Dictionary<string,object>{{"enabled",true},{"output_active",true},{"connected",true},{"selected_profile",profile},{"output_rt",0}};
                 var state=OverlayState.Parse(valid); Check(state.On&&state.Profile==profile,"ON independent of RTzero"); Check(state.DiagnosticText.EndsWith(profile==1?"ON¹":"ON²"),"Raised correct profile");
                 // Each of the three flags alone turns ON off. Only a real bool counts: the string
                 // "true" leaves the badge OFF.
-                foreach(string key in new[]{"enabled","output_active","connected"}){ var dependent=new Dictionary<string,object>(valid); dependent[key]=false; Check(!OverlayState.Parse(dependent).On,key+" gates ON"); dependent[key]="true"; Check(!OverlayState.Parse(dependent).On,"Strict bool"); }
+                foreach(string key in new[]{"enabled","output_active","connected"}){ var changed=new Dictionary<string,object>(valid); changed[key]=false; Check(!OverlayState.Parse(changed).On,key+" gates ON"); changed[key]="true"; Check(!OverlayState.Parse(changed).On,"Strict bool"); }
             }
             // Only the integers 1 and 2 are profiles. A numeric string, a bool or null gives OFF.
             foreach(object profile in new object[]{0,3,-1,"2",true,null}){ var invalid=new Dictionary<string,object>{{"enabled",true},{"output_active",true},{"connected",true},{"selected_profile",profile}}; Check(!OverlayState.Parse(invalid).On,"Unknown profile OFF"); }
             Check(!OverlayState.Parse(new Dictionary<string,object>()).On,"Missing fields OFF");
-            var monitorless=new Rectangle(-1920,-100,1920,1080); var probe=new Size(180,44); Rectangle pos=OverlayRules.Position(monitorless,probe,96);
+            var leftClient=new Rectangle(-1920,-100,1920,1080); var badge=new Size(180,44); Rectangle pos=OverlayRules.Position(leftClient,badge,96);
             // At 96 DPI the padding is 10: X = -1920+1920-10-180 = -190 and Y = -100+10 = -90.
             // Negative monitor origins are kept as they are.
             Check(pos.X==-190 && pos.Y==-90,"Negative origin/client top-right");
@@ -72,11 +72,11 @@ internal static class StatusOverlayProgram {
             // A state file is valid when its generation is at least the owner's. Age alone never
             // makes it stale.
             Check(OverlayRules.CurrentGeneration(200,200) && OverlayRules.CurrentGeneration(250,200),"Current quiet file remains valid; no heartbeat timeout");
-            string baseDir=@"C:\Example"; string stateFile=Path.Combine(baseDir,"runtime-state.json"); string diagnostic=Path.Combine(baseDir,"TriggerPulseOverlay.exe");
+            string baseDir=@"C:\Example"; string stateFile=Path.Combine(baseDir,"runtime-state.json"); string executable=Path.Combine(baseDir,"TriggerPulseOverlay.exe");
             // The diagnostics path may not be the state file, settings, game list, either
             // executable or the logo.
-            foreach(string input in new[]{stateFile,Path.Combine(baseDir,"settings.json"),Path.Combine(baseDir,"overlay-games.json"),Path.Combine(baseDir,"TriggerPulse.exe"),diagnostic,Path.Combine(baseDir,"assets","calrafen-labs-official-logo-transparent-4k.png")}) Check(!OverlayRules.DiagnosticPathAllowed(input,stateFile,diagnostic),"Diagnostics cannot overwrite input");
-            Check(OverlayRules.DiagnosticPathAllowed(Path.Combine(baseDir,"overlay-state.json"),stateFile,diagnostic),"Separate diagnostic file allowed");
+            foreach(string input in new[]{stateFile,Path.Combine(baseDir,"settings.json"),Path.Combine(baseDir,"overlay-games.json"),Path.Combine(baseDir,"TriggerPulse.exe"),executable,Path.Combine(baseDir,"assets","calrafen-labs-official-logo-transparent-4k.png")}) Check(!OverlayRules.DiagnosticPathAllowed(input,stateFile,executable),"Diagnostics cannot overwrite input");
+            Check(OverlayRules.DiagnosticPathAllowed(Path.Combine(baseDir,"overlay-state.json"),stateFile,executable),"Separate diagnostic file allowed");
             // The 1x1 probe sits on the target's last column, so it stays on the target monitor
             // and never touches a neighbor to the right.
             foreach(Rectangle target in new[]{new Rectangle(0,0,3840,2160),new Rectangle(-1920,-100,1920,1080),new Rectangle(3840,0,2560,1440)}){ Rectangle tiny=OverlayRules.DpiProbe(target); Check(tiny.Size==new Size(1,1)&&target.Contains(tiny),"DPI probe wholly inside target at adjacent-monitor edge"); Check(tiny.Right==target.Right,"DPI probe cannot straddle right neighbor"); }
@@ -88,7 +88,7 @@ internal static class StatusOverlayProgram {
             // The margin is max(1, round(10*dpi/96)). At 768 DPI that is 80, and a 1440x352 badge
             // fits because 1440+160 <= 1920 and 352+160 <= 1080. A badge that cannot keep the
             // margin on both sides is hidden rather than clipped.
-            foreach(uint dpi in new uint[]{48,96,144,192,384,768}){ var boundedProbe=new Size((int)(180UL*dpi/96),(int)(44UL*dpi/96)); var client=new Rectangle(-1920,-100,1920,1080); if(OverlayRules.Fits(client,boundedProbe,dpi)){ Rectangle p=OverlayRules.Position(client,boundedProbe,dpi); int m=Math.Max(1,(int)Math.Round(10.0*dpi/96.0)); Check(client.Contains(p)&&p.Left>=client.Left+m&&p.Top>=client.Top+m&&p.Right<=client.Right-m&&p.Bottom<=client.Bottom-m,"Fitting badge never spills at DPI "+dpi); } else Check(boundedProbe.Width+2L*Math.Max(1,(int)Math.Round(10.0*dpi/96.0))>client.Width||boundedProbe.Height+2L*Math.Max(1,(int)Math.Round(10.0*dpi/96.0))>client.Height,"Oversized badge must hide"); }
+            foreach(uint dpi in new uint[]{48,96,144,192,384,768}){ var scaledBadge=new Size((int)(180UL*dpi/96),(int)(44UL*dpi/96)); var client=new Rectangle(-1920,-100,1920,1080); if(OverlayRules.Fits(client,scaledBadge,dpi)){ Rectangle p=OverlayRules.Position(client,scaledBadge,dpi); int m=Math.Max(1,(int)Math.Round(10.0*dpi/96.0)); Check(client.Contains(p)&&p.Left>=client.Left+m&&p.Top>=client.Top+m&&p.Right<=client.Right-m&&p.Bottom<=client.Bottom-m,"Fitting badge never spills at DPI "+dpi); } else Check(scaledBadge.Width+2L*Math.Max(1,(int)Math.Round(10.0*dpi/96.0))>client.Width||scaledBadge.Height+2L*Math.Max(1,(int)Math.Round(10.0*dpi/96.0))>client.Height,"Oversized badge must hide"); }
             // The raster is 447x277 at 96 DPI in every state, so it lands at 3840-10-447 = 3383 on
             // a 3840-wide client.
             using(var source=new Bitmap(8,8,PixelFormat.Format32bppPArgb)){ using(var fill=Graphics.FromImage(source)) fill.Clear(Color.White); foreach(var state in new[]{OverlayState.Off("test"),new OverlayState{On=true,Profile=1},new OverlayState{On=true,Profile=2}}){ using(var bitmap=StatusOverlayContext.RenderBadge(state,96,source)) using(var retinaBitmap=StatusOverlayContext.RenderBadge(state,192,source)) using(var ultraBitmap=StatusOverlayContext.RenderBadge(state,768,source)){ Check(bitmap.Size==new Size(447,277),"Chosen raster is fixed447x277 for OFF and both profiles"); Check(bitmap.GetPixel(0,0).A==0&&bitmap.GetPixel(bitmap.Width-1,0).A==0,"Badge background remains transparent"); Check(bitmap.GetPixel(122,138).A>0,"Full logo and its canvas share the original uniform scale"); Check(retinaBitmap.Size==new Size(894,554),"Whole badge scales coherently across DPI"); Check(!OverlayRules.Fits(new Rectangle(0,0,320,200),ultraBitmap.Size,768),"Actual enlarged high-DPI raster hides if too large"); Check(OverlayRules.Position(new Rectangle(0,0,3840,2160),bitmap.Size,96)==new Rectangle(3383,10,447,277),"Latest accepted guidepoint gives fixed bounds in every mode");
@@ -121,10 +121,10 @@ internal static class StatusOverlayProgram {
     /// and stop-event names. Using only hex digits also keeps backslashes from the path out of the
     /// kernel object names.
     /// </summary>
-    private static string Identity(string state){ using(var sha=SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(state.ToUpperInvariant()))).Replace("-","").Substring(0,24); }
+    private static string Identity(string path){ using(var sha=SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(path.ToUpperInvariant()))).Replace("-","").Substring(0,24); }
     [STAThread] internal static int Main(string[] args){
         string file=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"runtime-state.json"); string diag=null; int ownerPid=0; bool test=false; bool stop=false; bool diagnosticsExplicit=false;
-        bool parentResolved=false; try {
+        bool diagnosticsResolved=false; try {
             // Accepts both "--name=value" and "--name value". An '=' at index 0 is not treated as
             // a separator.
             for(int i=0;i<args.Length;i++){ string arg=args[i]; string value=null; int split=arg.IndexOf('='); if(split>0){ value=arg.Substring(split+1); arg=arg.Substring(0,split); }
@@ -138,7 +138,7 @@ internal static class StatusOverlayProgram {
             // The diagnostics path has been checked by this point, so the handler below may write
             // to it. Self-test returns before the mutex is taken, so it can run beside a live
             // instance of the same state file.
-            parentResolved=true; if(test)return SelfTest(diag); string key=Identity(file); string stopName="Local\\TriggerPulseOverlayStop_"+key;
+            diagnosticsResolved=true; if(test)return SelfTest(diag); string key=Identity(file); string stopName="Local\\TriggerPulseOverlayStop_"+key;
             // With no running instance there is no event to open, so stop succeeds quietly and
             // returns 0.
             if(stop){ try{ using(var stopEvent=EventWaitHandle.OpenExisting(stopName))stopEvent.Set(); }catch(WaitHandleCannotBeOpenedException){} return 0; }
@@ -157,6 +157,6 @@ internal static class StatusOverlayProgram {
             return 0;
         } catch(Exception ex){ try{ // A failed command-line/boundary check never writes any
             // diagnostics path that was not accepted by DiagnosticPathAllowed.
-            if(parentResolved && diag != null)StatusOverlayContext.WriteAtomic(diag,new JavaScriptSerializer().Serialize(new{phase="fatal_error",error=ex.ToString()}));}catch{} return 1; }
+            if(diagnosticsResolved && diag != null)StatusOverlayContext.WriteAtomic(diag,new JavaScriptSerializer().Serialize(new{phase="fatal_error",error=ex.ToString()}));}catch{} return 1; }
     }
 }
