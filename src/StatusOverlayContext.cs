@@ -261,7 +261,7 @@ internal sealed class StatusOverlayContext : ApplicationContext {
             {"owner_pid",ownerPid},{"owner_creation_filetime",ownerCreation},{"owner_path",expectedOwner},{"owner_window",ownerWindow.ToInt64()},
             {"overlay_pid",Process.GetCurrentProcess().Id},{"overlay_window",window.IsHandleCreated?window.Handle.ToInt64():0L},
             {"target_window",target.ToInt64()},{"target_exe",exe},{"target_class",cls},{"client_rect",RectJson(client)},{"overlay_rect",bounds.HasValue?RectJson(bounds.Value):null},
-            {"dpi",dpi},{"source_constant_alpha",153},{"alpha_percent",60},{"extended_styles",OverlayWindow.ExtendedStyles},
+            {"dpi",dpi},{"source_constant_alpha",OverlayWindow.ConstantAlpha},{"alpha_percent",60},{"extended_styles",OverlayWindow.ExtendedStyles},
             {"click_through",true},{"nonactivating",true},{"logo_loaded",logoLoaded},{"state_file",statePath},{"badge_width_dip",447},{"badge_height_dip",277},{"uniform_content_scale",UniformContentScale},
             {"status_font_px_at_96dpi",21*UniformContentScale},{"profile_font_px_at_96dpi",13.5f*UniformContentScale},{"profile_raise_dip",6.5f*UniformContentScale},
             {"full_png_source",true},{"foreground_window_after_update",OverlayNative.GetForegroundWindow().ToInt64()},
